@@ -84,20 +84,28 @@ namespace GK_LANNORENSigner
                 errmes = "Ошибка при разборе подписи файла-ответа";
                 return 8;
             }
-            if (obj[0] == null)
+            if (obj.Length == 0 || obj[0] == null)
             {
                     errmes = "Отсутствует подпись на файле-ответе";
                     return 9;
             }
-            XmlDocument xdoc = new XmlDocument();
-            xdoc.LoadXml(obj[0].InnerXml);
-            XmlNode node;
-            node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Code");
-            int code = Convert.ToInt32(node.InnerText);
+            try
+            {
+                XmlDocument xdoc = new XmlDocument();
+                xdoc.LoadXml(obj[0].InnerXml);
+                XmlNode node;
+                node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Code");
+                int code = Convert.ToInt32(node.InnerText);
 
-            node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Message");
-            errmes = node.InnerText;
-            return code;
+                node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Message");
+                errmes = node.InnerText;
+                return code;
+            }
+            catch (Exception)
+            {
+                errmes = "Ошибка загрузки файла-ответа";
+                return 6;
+            }
         }
 
         private static XmlElement loadXmlDocument(String path)
