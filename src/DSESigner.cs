@@ -26,8 +26,7 @@ namespace GK_LANNORENSigner
 			XmlElement randomStamp = xmlDocument.CreateElement( DSIGConstants.XmlTagRandomstamp );
 			signatureProperty.AppendChild( randomStamp );
 			RandomNumberGenerator random = RandomNumberGenerator.Create();
-			byte[] rdByte;
-			rdByte = new byte[ 16 ];
+			byte[] rdByte = new byte[ 16 ];
 			random.GetBytes( rdByte );
 			randomStamp.InnerText = Convert.ToBase64String( rdByte );
 			// time stamp

@@ -93,8 +93,7 @@ namespace GK_LANNORENSigner
             {
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.LoadXml(obj[0].InnerXml);
-                XmlNode node;
-                node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Code");
+                XmlNode node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Code");
                 int code = Convert.ToInt32(node.InnerText);
 
                 node = xdoc.SelectSingleNode("QuickPayABS/Operation/AnsConfirmation/Status/Message");
@@ -115,8 +114,7 @@ namespace GK_LANNORENSigner
 				XmlDocument messageDocument = new XmlDocument();
 				messageDocument.PreserveWhitespace = true;
 				messageDocument.Load(path);
-				XmlElement element = messageDocument.DocumentElement;
-				return element;
+				return messageDocument.DocumentElement;
 			}
 			catch (Exception)
 			{
@@ -131,8 +129,7 @@ namespace GK_LANNORENSigner
                 XmlDocument messageDocument = new XmlDocument();
                 messageDocument.PreserveWhitespace = true;
                 messageDocument.Load(new MemoryStream(bytes));
-                XmlElement element = messageDocument.DocumentElement;
-                return element;
+                return messageDocument.DocumentElement;
             }
             catch (Exception)
             {
@@ -147,8 +144,7 @@ namespace GK_LANNORENSigner
 				X509Certificate2Collection kcert = new X509Certificate2Collection();
 				kcert.Import( path, pass, X509KeyStorageFlags.DefaultKeySet );
 
-				X509Certificate2 result = kcert.Count > 0 ? kcert[ 0 ] : null;
-				return result;
+				return kcert.Count > 0 ? kcert[ 0 ] : null;
 			}
 			catch (Exception)
 			{
@@ -314,7 +310,6 @@ namespace GK_LANNORENSigner
 
             public bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
             {
-                X509Certificate2 crt = (X509Certificate2)certificate;
                 return true;
             }
 
