@@ -62,10 +62,7 @@ namespace GK_LANNORENSigner
             string[] unresolvedObjects;
             try
             {
-                if (DSEVerifier.verifySignature(response, out cert, out obj, out unresolvedObjects))
-                {
-                }
-                else
+                if (!DSEVerifier.verifySignature(response, out cert, out obj, out unresolvedObjects))
                 {
                     errmes = "Ошибка в подписи файла-ответа";
                     return 7;
