@@ -34,7 +34,7 @@ namespace GK_LANNORENSigner
 			foreach( KeyInfoClause clause in verificationPlugin.KeyInfo )
 			{
 				if( clause is KeyInfoX509Data ) {
-					KeyInfoX509Data cd = (System.Security.Cryptography.Xml.KeyInfoX509Data) clause;
+					KeyInfoX509Data cd = (KeyInfoX509Data) clause;
 					cert = (X509Certificate2) cd.Certificates[ 0 ];
 					break;
 				}
@@ -48,7 +48,7 @@ namespace GK_LANNORENSigner
 			bool result = verificationPlugin.CheckSignature( (X509Certificate2) cert, true );
 
 			List<XmlElement> objectList = new List<XmlElement>();
-			List<string> unresolvedObjetList = new List<string>();
+			List<string> unresolvedObjectList = new List<string>();
 			foreach( Reference reference in verificationPlugin.SignedInfo.References ) {
 				if( reference.Uri != null ) {
 					if( reference.Uri.StartsWith( "#" ) ) {
@@ -56,15 +56,15 @@ namespace GK_LANNORENSigner
 						if( objectElement != null ) {
 							objectList.Add( objectElement );
 						} else {
-							unresolvedObjetList.Add( reference.Uri );
+							unresolvedObjectList.Add( reference.Uri );
 						}
 					} else {
-						unresolvedObjetList.Add( reference.Uri );
+						unresolvedObjectList.Add( reference.Uri );
 					}
 				}
 			}
 			objects = objectList.ToArray();
-			unresolvedObjects = unresolvedObjetList.ToArray();
+			unresolvedObjects = unresolvedObjectList.ToArray();
 
 			return result;
 		}
